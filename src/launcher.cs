@@ -88,7 +88,7 @@ internal static class Launcher {
                     target = Portable;
                 }
                 Configure(UserConfig, proxy);
-                var start = new ProcessStartInfo(Path.Combine(target, "GaldaLin.exe")) {
+                var start = new ProcessStartInfo(Path.GetFullPath(Path.Combine(target, "GaldaLin.exe"))) {
                     WorkingDirectory = target,
                     UseShellExecute = false
                 };
