@@ -292,6 +292,7 @@ internal static class Launcher {
                         Directory.Delete(Installed, true);
                     }
                     Directory.Move(backup, Installed);
+                    Directory.CreateDirectory(ServiceConfig);
                     File.WriteAllText(ConfigFile(ServiceConfig), service, Utf8);
                 }
                 controller.Refresh();

@@ -11,6 +11,7 @@ using Xunit;
 // data, config, registry and working folder; a client's line is "GaldaLin <folder> [<args>] <pid>".
 public class LauncherTests : IDisposable {
     private readonly string dir = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
+    private string limit = "";
     private string Versions { get { return Path.Combine(dir, "data", "GaldaLin", "versions", "1.5.1-20261019"); } }
     private string Config { get { return Path.Combine(dir, "config", "GaldaLin", "config", "GaldaLin2.toml"); } }
     private string Installed { get { return Path.Combine(dir, "GaldaLin"); } }
@@ -41,7 +42,7 @@ public class LauncherTests : IDisposable {
     }
 
     private int Run(string proxy, bool dialog, params string[] args) {
-        var start = new ProcessStartInfo("/bin/sh", "-c 'exec mono \"$0\" \"$@\" >>out.txt 2>&1' " +
+        var start = new ProcessStartInfo("/bin/sh", "-c '" + limit + "exec mono \"$0\" \"$@\" >>out.txt 2>&1' " +
             typeof(Launcher).Assembly.Location + " " + string.Join(" ", args)) {
             WorkingDirectory = dir,
             UseShellExecute = false
@@ -125,6 +126,18 @@ public class LauncherTests : IDisposable {
         Assert.Equal(0, Run("http://127.0.0.1:3128", false));
         Assert.Equal(3, WaitForClients(3).Length);
         Assert.Single(Directory.GetDirectories(dir, "GaldaLin.backup-*"));
+    }
+
+    [Fact]
+    public void FailedUpgradeRestoresTheInstallationAndRestartsTheService() {
+        Register("\"GaldaLin/GaldaLin.exe\" --service");
+        Launcher.Extract(Installed);
+        File.WriteAllText(Path.Combine(Installed, "old.txt"), "old");
+        limit = "trap \"\" XFSZ; ulimit -f 4; "; // the payload's GaldaLin.exe is larger: unpacking fails
+        Assert.Equal(1, Run(null, true, "--upgrade"));
+        Assert.True(File.Exists(Path.Combine(Installed, "old.txt")));
+        Assert.Empty(Directory.GetDirectories(dir, "GaldaLin.backup-*"));
+        Assert.Equal(new[] { "GaldaLin " + Installed + "/ [--service]" }, WaitForClients(1).Select(c => c.Remove(c.LastIndexOf(' '))));
     }
 
     [Fact]
