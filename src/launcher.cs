@@ -58,12 +58,12 @@ internal static class Launcher {
                 string target;
                 if (hasService) {
                     string proxyFile = Path.Combine(Installed, "alvorio-package-proxy.txt");
-                    bool wrongProxy = !Matches(Installed) || !File.Exists(proxyFile) ||
+                    bool needsUpgrade = !Matches(Installed) || !File.Exists(proxyFile) ||
                         File.ReadAllText(proxyFile) != (proxy ?? "");
                     using (var service = new ServiceController(App)) {
-                        wrongProxy |= service.Status != ServiceControllerStatus.Running;
+                        needsUpgrade |= service.Status != ServiceControllerStatus.Running;
                     }
-                    if (wrongProxy) {
+                    if (needsUpgrade) {
                         var elevated = new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, "--upgrade") {
                             UseShellExecute = true,
                             Verb = "runas"
