@@ -54,9 +54,8 @@ internal static class Launcher {
                     Configure(UserConfig, proxy);
                     return 0;
                 }
-                bool hasService = HasInstalledService();
                 string target;
-                if (hasService) {
+                if (HasInstalledService()) {
                     string proxyFile = Path.Combine(Installed, "alvorio-package-proxy.txt");
                     bool needsUpgrade = !Matches(Installed) || !File.Exists(proxyFile) ||
                         File.ReadAllText(proxyFile) != (proxy ?? "");
@@ -222,8 +221,7 @@ internal static class Launcher {
     }
 
     private static void StopProcesses(string root, string keep = null) {
-        var processes = Process.GetProcessesByName(App);
-        foreach (var process in processes) {
+        foreach (var process in Process.GetProcessesByName(App)) {
             using (process) {
                 if (process.Id == Process.GetCurrentProcess().Id) {
                     continue;
