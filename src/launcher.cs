@@ -262,7 +262,7 @@ internal static class Launcher {
             throw new InvalidOperationException("Fant ingen installasjon som kan oppdateres.");
         }
         string backup = Installed + ".backup-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss");
-        string service = ReadConfig(ServiceConfig);
+        string savedConfig = ReadConfig(ServiceConfig);
         bool moved = false;
         using (var controller = new ServiceController(App)) {
             try {
@@ -291,7 +291,7 @@ internal static class Launcher {
                     }
                     Directory.Move(backup, Installed);
                     Directory.CreateDirectory(ServiceConfig);
-                    File.WriteAllText(ConfigFile(ServiceConfig), service, Utf8);
+                    File.WriteAllText(ConfigFile(ServiceConfig), savedConfig, Utf8);
                 }
                 controller.Refresh();
                 if (controller.Status == ServiceControllerStatus.Stopped) {
